@@ -1,0 +1,10 @@
+namespace cipupdater
+{
+    class AssCipCmd : CustomAssembly
+    {
+        public override string GetFilename()
+        {
+            return ("CipCmd.exe");
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace cipupdater
+{
+    class AssCipwin32 : CustomAssembly
+    {
+        public override string GetFilename()
+        {
+            return ("cipwin32.ocx");
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace cipupdater
+{
+    class AssCyredex : CustomAssembly
+    {
+        public override string GetFilename()
+        {
+            return ("cyredex.dll");
+        }
+    }
+}
