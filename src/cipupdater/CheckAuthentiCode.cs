@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.Pkcs;
+using WinCrypt = cyredex.WinCrypt;
 
 namespace cipupdater
 {

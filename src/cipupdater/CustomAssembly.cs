@@ -9,6 +9,11 @@ namespace cipupdater
     [Serializable]
     internal class CustomAssembly : IAssembly
     {
+        protected static System.IO.Abstractions.IFileSystem FS
+        {
+            get { return AppData._fileSystem; }
+        }
+
         public string Name
         {
             get { return mName; }

@@ -2,6 +2,8 @@ using System;
 using System.Xml;
 using System.Runtime.InteropServices;
 
+using BRITETECUtils = cyredex.CIPUtils;
+
 namespace cyredex
 {
     /// <summary>

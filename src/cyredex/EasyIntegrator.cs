@@ -52,7 +52,7 @@ namespace cyredex
             }
         }
 
-        static string cipPath = systemDrive() + "MivoNo\\EIServer\\";
+        internal static string cipPath = systemDrive() + "MivoNo\\EIServer\\";
         internal static string systemDrive() { try { return Path.GetPathRoot(Environment.SystemDirectory); } catch { return @"C:\"; } }
         static string m_Version;
         internal static string ProxyVersion

@@ -539,3 +539,12 @@ namespace cyredex
 		#endregion
 	}
 }
+
+namespace cyredex
+{
+	/// <summary>
+	/// States of Log.maskTransmission while it walks an attribute: its name, its opening quote,
+	/// its value.
+	/// </summary>
+	enum LookingFor { Equal, FirstQuote, SecondQuote }
+}

@@ -512,7 +512,7 @@ namespace cyredex
                             throw new Exception("Unable to Download MivoNoEIServer.exe");
                         }
 
-                        if (!CheckAuthentiCode.isExeSignedByZENDENIA(sSEZipExe))
+                        if (!CheckAuthentiCode.isExeSignedByPPP(sSEZipExe))
                             throw new Exception(sEISERVER + "EIServerUpdater.exe NOT verified as signed by MilaFen." + Environment.NewLine + Environment.NewLine + "Please contact MivoNo support at: 800-555-0100");
                         bool srupdated = UpdateAssembly(sEISERVER, sEISERVER);
 

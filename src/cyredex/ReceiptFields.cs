@@ -1,6 +1,8 @@
 using System;
 using System.Xml;
 
+using BRITETECUtils = cyredex.CIPUtils;
+
 namespace cyredex
 {
     /// <summary>

@@ -2,6 +2,8 @@ using System;
 using System.ComponentModel;
 using System.Xml;
 
+using BRITETECUtils = cyredex.CIPUtils;
+
 namespace cyredex
 {
     /// <summary>

@@ -4,6 +4,8 @@ using System.Xml;
 using System.ComponentModel;
 using System.Windows.Forms;
 
+using BRITETECUtils = cyredex.CIPUtils;
+
 namespace cyredex
 {
     /// <summary>

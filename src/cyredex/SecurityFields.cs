@@ -1,5 +1,7 @@
 using System.Xml;
 
+using BRITETECUtils = cyredex.CIPUtils;
+
 namespace cyredex
 {
     /// <summary>
