@@ -51,7 +51,7 @@ namespace cyredex
         internal void renameEIServer()
         {
             // eiServerPath is joined without a separator, so it must end with one.
-            string tempFile = eiServerPath + "DorteToProEIServer.exe";
+            string tempFile = eiServerPath + Proxy.EISERVEREXE;
             try
             {
                 // Removes an earlier renamed copy first, since File.Move fails when the target
@@ -69,11 +69,11 @@ namespace cyredex
 
         internal bool isEIServerRunning()
         {
-            Process p = CIPUtils.processRunning("DorteToProEIServer");
+            Process p = CIPUtils.processRunning(Proxy.EISERVER);
             if (p != null)
-                CurrentEIVersion = CIPUtils.getRunningVersion(p, "DorteToProEIServer");
+                CurrentEIVersion = CIPUtils.getRunningVersion(p, Proxy.EISERVER);
             else
-                CurrentEIVersion = CIPUtils.getVersionOnFile(eiServerPath + "DorteToProEIServer.exe");
+                CurrentEIVersion = CIPUtils.getVersionOnFile(eiServerPath + Proxy.EISERVEREXE);
             if (needsUpdate())
             {
                 if (p != null)
