@@ -67,7 +67,8 @@ namespace cyredex
             if (!socketClient.Connect())
                 throw new Exception("Unable to connect to " + Proxy.EISERVER + socketClient.LastError);
             socketClient.SendMessage(proxy.docRequest.OuterXml);
-            int timeToWait = ei.communicationFields.TimeToWait;
+            // A setup without TimeToWait reads 0: the default wait applies then.
+            int timeToWait = ei.communicationFields.TimeToWait > 0 ? ei.communicationFields.TimeToWait : CommunicationFields.TIME_TO_WAIT;
             Stopwatch sw = Stopwatch.StartNew();
             while (socketClient.RxMessage.IndexOf(ETX) < 0)
             {

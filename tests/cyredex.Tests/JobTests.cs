@@ -187,8 +187,11 @@ namespace cyredex.Tests
             var ei = server.NewEI();
 
             Assert.True(ei.AccountActive());
+            Assert.NotNull(ei.proxy.serverProcess);
             int started = ServerFixture.Servers().Single().Id;
-            Assert.True(server.NewEI().AccountActive());
+            var next = server.NewEI();
+            Assert.True(next.AccountActive());
+            Assert.Null(next.proxy.serverProcess);
             Assert.Equal(started, ServerFixture.Servers().Single().Id);
         }
 
