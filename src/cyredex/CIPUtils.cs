@@ -201,6 +201,20 @@ namespace cyredex
         }
 
         /// <summary>
+        /// The look that the library's dialogs share: a fixed window of the given size in the
+        /// middle of the screen, titled with the server's name.
+        /// </summary>
+        internal static void setDialog(Form dialog, int width, int height)
+        {
+            dialog.Text = Proxy.EISERVER;
+            dialog.Icon = getIcon();
+            dialog.FormBorderStyle = FormBorderStyle.FixedDialog;
+            dialog.StartPosition = FormStartPosition.CenterScreen;
+            dialog.ShowInTaskbar = false;
+            dialog.ClientSize = new Size(width, height);
+        }
+
+        /// <summary>
         /// The value as a BSTR; the caller frees it.
         /// </summary>
         internal static IntPtr getSecureName(string value)

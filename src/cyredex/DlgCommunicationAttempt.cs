@@ -17,13 +17,8 @@ namespace cyredex
         internal DlgCommunicationAttempt(Proxy proxy)
         {
             this.proxy = proxy;
-            Text = Proxy.EISERVER;
-            Icon = CIPUtils.getIcon();
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            StartPosition = FormStartPosition.CenterScreen;
+            CIPUtils.setDialog(this, 300, 90);
             ControlBox = false;
-            ShowInTaskbar = false;
-            ClientSize = new Size(300, 90);
             Button btnCancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Dock = DockStyle.Bottom };
             btnCancel.Click += (s, e) => cancelled = true;
             Controls.Add(new Label { Text = "Connecting to " + Proxy.EISERVER + "...", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter });

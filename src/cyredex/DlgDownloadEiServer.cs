@@ -17,11 +17,7 @@ namespace cyredex
         internal DlgDownloadEiServer(ConfigFields configFields)
         {
             this.configFields = configFields;
-            Text = Proxy.EISERVER;
-            Icon = CIPUtils.getIcon();
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            StartPosition = FormStartPosition.CenterScreen;
-            ClientSize = new Size(360, 110);
+            CIPUtils.setDialog(this, 360, 110);
             Button btnYes = new Button { Text = "Yes", Location = new Point(90, 75) };
             Button btnNo = new Button { Text = "No", DialogResult = DialogResult.No, Location = new Point(190, 75) };
             btnYes.Click += (s, e) => DialogResult = download();

@@ -27,13 +27,8 @@ namespace cyredex
             this.proxy = proxy;
             this.ei = ei;
             this.command = command;
-            Text = Proxy.EISERVER;
-            Icon = CIPUtils.getIcon();
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            StartPosition = FormStartPosition.CenterScreen;
+            CIPUtils.setDialog(this, 300, 60);
             ControlBox = false;
-            ShowInTaskbar = false;
-            ClientSize = new Size(300, 60);
             Controls.Add(new Label { Text = Trans.getTransCaption(command) + "...", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter });
         }
 
