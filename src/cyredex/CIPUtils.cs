@@ -148,8 +148,7 @@ namespace cyredex
 
         internal static Process processRunning(string name)
         {
-            Process[] processes = Process.GetProcessesByName(name);
-            return processes.Length > 0 ? processes[0] : null;
+            return cipupdater.AssCipserver.processRunning(name);
         }
 
         internal static string getRunningVersion(Process p, string name)
@@ -166,16 +165,7 @@ namespace cyredex
 
         internal static string getVersionOnFile(string path)
         {
-            try
-            {
-                if (!File.Exists(path))
-                    return "";
-                return FileVersionInfo.GetVersionInfo(path).FileVersion ?? "";
-            }
-            catch (Exception)
-            {
-                return "";
-            }
+            return cipupdater.Utilities.getFileVersion(Path.GetDirectoryName(path), Path.GetFileName(path));
         }
 
         internal static void showException(Exception e)
