@@ -191,8 +191,8 @@ namespace cyredex
                 {
                     XmlDocument xDoc = new XmlDocument();
                     xDoc.LoadXml("<Document/>");
-                    XmlNode xNode = doc.FirstChild;
-                    XmlNode xmlNode = xDoc.ImportNode(doc.FirstChild, true);
+                    XmlNode xNode = doc.DocumentElement;
+                    XmlNode xmlNode = xDoc.ImportNode(doc.DocumentElement, true);
                     xDoc.DocumentElement.AppendChild(xmlNode);
                     s = xDoc.InnerXml;
                     return s;
@@ -207,9 +207,8 @@ namespace cyredex
             }
         }
         /// <summary>
-        /// Sends the Setup command and returns the server reply; on any failure the normalized
-        /// request XML is returned instead, so callers cannot tell a reply from an echo by type
-        /// alone.
+        /// Sends the Setup command and returns the server reply; on any failure an empty string is
+        /// returned, as SetDevices does.
         /// </summary>
         public string Setup(string xmlParams)
         {
@@ -226,7 +225,7 @@ namespace cyredex
             }
             catch (Exception)
             {
-                return xmlParams;
+                return "";
             }
         }
         public bool LoadSetup(string xmlParams)

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Xml;
 
 namespace cyredex
@@ -46,8 +47,7 @@ namespace cyredex
         }
 
         /// <summary>
-        /// Each amount is written with the default double ToString, which follows the current
-        /// culture, so 12.5 may appear as "12,5" under some locales.
+        /// Each amount is written in the invariant culture, so 12.5 is "12.5" under any locale.
         /// </summary>
         public void SetFields(XmlDocument docRequest)
         {
@@ -55,12 +55,12 @@ namespace cyredex
             XmlElement fsaTransFieldsEl = CIPUtils.getElement(docRequest.DocumentElement, _fsaTransFieldsElement);
             requestEl.AppendChild(fsaTransFieldsEl);
 
-            fsaTransFieldsEl.SetAttribute(_healthCareAmountField, HealthCareAmount.ToString());
-            fsaTransFieldsEl.SetAttribute(_rxAmountField, RxAmount.ToString());
-            fsaTransFieldsEl.SetAttribute(_clinicalAmountField, ClinicalAmount.ToString());
-            fsaTransFieldsEl.SetAttribute(_dentalAmountField, DentalAmount.ToString());
-            fsaTransFieldsEl.SetAttribute(_visionAmountField, VisionAmount.ToString());
-            fsaTransFieldsEl.SetAttribute(_copayAmountField, CopayAmount.ToString());
+            fsaTransFieldsEl.SetAttribute(_healthCareAmountField, HealthCareAmount.ToString(CultureInfo.InvariantCulture));
+            fsaTransFieldsEl.SetAttribute(_rxAmountField, RxAmount.ToString(CultureInfo.InvariantCulture));
+            fsaTransFieldsEl.SetAttribute(_clinicalAmountField, ClinicalAmount.ToString(CultureInfo.InvariantCulture));
+            fsaTransFieldsEl.SetAttribute(_dentalAmountField, DentalAmount.ToString(CultureInfo.InvariantCulture));
+            fsaTransFieldsEl.SetAttribute(_visionAmountField, VisionAmount.ToString(CultureInfo.InvariantCulture));
+            fsaTransFieldsEl.SetAttribute(_copayAmountField, CopayAmount.ToString(CultureInfo.InvariantCulture));
         }
 
         /// <summary>

@@ -418,7 +418,7 @@ namespace cyredex
 				currentFile = ( ( currentFile >= maxFiles ) ? 1 : currentFile + 1 );
 				createXmlFile();
 				fileName = getFileName();
-				File.AppendAllText( fileName + EXT, lastLine );
+				File.WriteAllText( fileName + EXT, lastLine );
 			}
 			catch ( Exception )
 			{

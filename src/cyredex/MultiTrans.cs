@@ -9,7 +9,7 @@ namespace cyredex
 	[ClassInterface( ClassInterfaceType.None )]
 	public sealed class MultiTrans : IMultiTrans
 	{
-		internal Hashtable transList = null;
+		internal Hashtable transList = new Hashtable();
 		internal Hashtable resultsList = null;
         internal Hashtable resultsFeeList = null;
 

@@ -236,8 +236,6 @@ namespace cyredex
 
         internal ResultsFields(EasyIntegrator easyIntegrator)
         {
-            // AmountTipped is not in this list, but Clear below does not reset it either, so it
-            // keeps its last value until setResults reads it.
             AmountBalance = AmountCashBack = AmountBill = AmountFee = AmountProcessed = 0.0;
 
             this.easyIntegrator = easyIntegrator;
@@ -256,9 +254,9 @@ namespace cyredex
         {
             ApprovalNumberResult = BillingName = AVSResponseCode = AVSResponseText = CVVResponseCode = CVVResponseText =
                 UniqueTransID = Signature = BatchNumber = AccountCardType = AccountExpiryDate = TransactionType =
-                MaskedAccount = AccountEntryMethod = AccountHash = Result = ResultMessage = Receipt = LocationID = "";
+                MaskedAccount = AccountEntryMethod = AccountHash = Result = ResultMessage = Receipt = LocationID = CardNickname = "";
 
-            AmountCashBack = AmountBill = AmountFee = AmountProcessed = AmountBalance = 0.0;
+            AmountCashBack = AmountBill = AmountFee = AmountProcessed = AmountBalance = AmountTipped = 0.0;
 
             ResultStatus = false;
 

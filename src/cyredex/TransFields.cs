@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Globalization;
 using System.Windows.Forms;
 using System.Xml;
 namespace cyredex
@@ -206,23 +207,23 @@ namespace cyredex
             eleFields.SetAttribute("AccountExpirationDate", AccountExpirationDate);
             eleFields.SetAttribute("ACHFormat", ACHFormat);
             eleFields.SetAttribute("ACHType", ACHType);
-            // Amounts use the current culture's ToString, so the decimal separator follows the
-            // machine's locale.
-            eleFields.SetAttribute("AmountFee", AmountFee.ToString());
-            eleFields.SetAttribute("AmountTip", AmountTip.ToString());
-            eleFields.SetAttribute("AmountTotal", AmountTotal.ToString());
+            // Amounts are written in the invariant culture, so the decimal separator is always a
+            // point.
+            eleFields.SetAttribute("AmountFee", AmountFee.ToString(CultureInfo.InvariantCulture));
+            eleFields.SetAttribute("AmountTip", AmountTip.ToString(CultureInfo.InvariantCulture));
+            eleFields.SetAttribute("AmountTotal", AmountTotal.ToString(CultureInfo.InvariantCulture));
             eleFields.SetAttribute("ApprovalNumber", ApprovalNumber);
             eleFields.SetAttribute("BillingName", BillingName);
             eleFields.SetAttribute("BillingStreetAddress", BillingStreetAddress);
             eleFields.SetAttribute("BillingZip", BillingZip);
-            eleFields.SetAttribute("CashBack", CashBack.ToString());
+            eleFields.SetAttribute("CashBack", CashBack.ToString(CultureInfo.InvariantCulture));
             eleFields.SetAttribute("Cashier", Cashier);
             eleFields.SetAttribute("CheckNumber", CheckNumber);
             eleFields.SetAttribute("CVVNumber", CVVNumber);
             eleFields.SetAttribute("DUKPT", DUKPT);
             eleFields.SetAttribute("Level2CustomerCode", Level2CustomerCode);
             eleFields.SetAttribute("Level2OrderNumber", Level2OrderNumber);
-            eleFields.SetAttribute("Level2Tax", Level2Tax.ToString());
+            eleFields.SetAttribute("Level2Tax", Level2Tax.ToString(CultureInfo.InvariantCulture));
             eleFields.SetAttribute("PinpadBlock", PinpadBlock);
             eleFields.SetAttribute("PinPadNumber", PinPadNumber);
             eleFields.SetAttribute("SMID", SMID);
