@@ -88,6 +88,10 @@ namespace cyredex
                 {
                     return false;
                 }
+                // CheckSignature does not look at the file itself: its hash must match the signed
+                // digest.
+                if (!WinCrypt.isFileTrusted(filename))
+                    return false;
                 foreach (SignerInfo signerInfo in signedCms.SignerInfos)
                 {
 

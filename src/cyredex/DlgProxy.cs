@@ -61,7 +61,10 @@ namespace cyredex
             docElem.SetAttribute("ProxyVersion", "dll " + EasyIntegrator.ProxyVersion);
             if (!socketClient.Connect())
                 throw new Exception("Unable to connect to " + Proxy.EISERVER + socketClient.LastError);
+            socketClient.LastError = "";
             socketClient.SendMessage(proxy.docRequest.OuterXml);
+            if (socketClient.LastError != "")
+                throw new Exception("Unable to send to " + Proxy.EISERVER + ": " + socketClient.LastError);
             // A setup without TimeToWait reads 0: the default wait applies then.
             int timeToWait = ei.communicationFields.TimeToWait > 0 ? ei.communicationFields.TimeToWait : CommunicationFields.TIME_TO_WAIT;
             Stopwatch sw = Stopwatch.StartNew();

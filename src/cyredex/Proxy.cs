@@ -25,8 +25,6 @@ namespace cyredex
         internal const string CIPUPDATER = "MivoNoUpdater2";
         internal const string CIPUPDATEREXE = "MivoNoUpdater2.exe";
 
-        private const int EISERVERINSTALLER_TIMEOUTMILLISECONDS = 2000;
-
 		private static bool isBusy = false;
 		// This has been added so EIServer can alert the users while it is busy looking for devices.
 		private static bool attempingConnection = false;
@@ -78,7 +76,9 @@ namespace cyredex
 			if ( bool.TryParse( strConfigDebug, out IN_TEST_MODE ) )
 			{
 				string strDebugPort = ConfigurationManager.AppSettings[ "DllDebug_Port" ];
-				int.TryParse( strDebugPort, out _debugPort );
+				int debugPort;
+				if ( int.TryParse( strDebugPort, out debugPort ) )
+					_debugPort = debugPort;
 			}
 			else
 			{
@@ -239,6 +239,7 @@ namespace cyredex
 					}
 					catch ( Exception )
 					{
+						status = false;
 					}
 				}
 				return status;
@@ -365,10 +366,13 @@ namespace cyredex
 				docElem.SetAttribute( "Command", command );
 				docElem.SetAttribute( "ProxyVersion", "dll " + EasyIntegrator.ProxyVersion );
 				//
-				// loop while we try to connect to the EIServer
+				// loop while we try to connect to the EIServer, for CONNECTION_TIMEOUT at most
 				//
+				Stopwatch wait = Stopwatch.StartNew();
 				while ( !socketClient.Connect() )
 				{
+					if ( wait.ElapsedMilliseconds > CONNECTION_TIMEOUT )
+						return false;
 					if ( !IsServerRunning() )
 						executeServer();
 					Thread.Sleep( 100 );
@@ -382,10 +386,13 @@ namespace cyredex
 				string str = "";
 				socketClient.SendMessage( docRequest.OuterXml );
 				//
-				// since we have a primitive RPC, we need to wait for a reply from the server
+				// since we have a primitive RPC, we need to wait for a whole reply, ended by ETX, from the server
 				//
-				while ( socketClient.RxMessage.Length == 0 && ! socketClient.RxMessage.EndsWith("\0"))
+				wait.Restart();
+				while ( !socketClient.RxMessage.Contains( "\u0003" ) )
 				{
+					if ( wait.ElapsedMilliseconds > CONNECTION_TIMEOUT )
+						return false;
 					Thread.Sleep( 100 );
 				}
 				//
@@ -426,6 +433,7 @@ namespace cyredex
 						attempingConnection = true;
 						DlgCommunicationAttempt dlgCommunicationAttempt = new DlgCommunicationAttempt( this );
 						DialogResult attemptResult = dlgCommunicationAttempt.ShowDialog();
+						dlgCommunicationAttempt.Dispose();
 						attempingConnection = false;
 						if ( attemptResult == DialogResult.Cancel )
 							throw new Exception( "Unable to Connect" );
@@ -503,6 +511,7 @@ namespace cyredex
 						//
 						DlgDownloadEiServer dldSetupEIServer = new DlgDownloadEiServer(ei.configFields);
 						DialogResult dlgResult = dldSetupEIServer.ShowDialog();
+						dldSetupEIServer.Dispose();
 						if (dlgResult == DialogResult.No)
 						{
 							throw new Exception("MivoNoEIServer.exe Not Found");
@@ -515,6 +524,8 @@ namespace cyredex
                         if (!CheckAuthentiCode.isExeSignedByPPP(sSEZipExe))
                             throw new Exception(sEISERVER + "EIServerUpdater.exe NOT verified as signed by MilaFen." + Environment.NewLine + Environment.NewLine + "Please contact MivoNo support at: 800-555-0100");
                         bool srupdated = UpdateAssembly(sEISERVER, sEISERVER);
+                        if (!srupdated)
+                            throw new Exception("Unable to Install MivoNoEIServer.exe");
 
 					}
 					//
@@ -525,7 +536,7 @@ namespace cyredex
 					// cleanup old events
 					//
 					if ( serverProcess != null )
-						serverProcess.Disposed -= new EventHandler( ServerProcess_Disposed );
+						serverProcess.Exited -= new EventHandler( ServerProcess_Disposed );
 					//
 					// start the process via Process
 					//
@@ -534,7 +545,10 @@ namespace cyredex
 					// add our new event for starting a new EIServer version
 					//
 					if ( serverProcess != null )
-						serverProcess.Disposed += new EventHandler( ServerProcess_Disposed );
+					{
+						serverProcess.EnableRaisingEvents = true;
+						serverProcess.Exited += new EventHandler( ServerProcess_Disposed );
+					}
 					if ( socketClient == null )
 						socketClient = new SocketClient( newPort );
 					//
@@ -564,7 +578,7 @@ namespace cyredex
 		private void ServerProcess_Disposed( object sender, EventArgs e )
 		{
 			//
-			// Server disposed while still attempting to connect. Run again.
+			// Server exited while still attempting to connect. Run again.
 			//
 			if ( attempingConnection )
 				executeServer();
@@ -579,19 +593,19 @@ namespace cyredex
 				if ( !File.Exists( downloadPath + SEZipExe ) )
 					return false;
 				// 	This will unzip the downloaded update
-				Process seC = Process.Start( downloadPath + SEZipExe, SEZipArgs + installLocation );
-				Thread.Sleep( 6000 );
+				Process seC = Process.Start( downloadPath + SEZipExe, SEZipArgs + "\"" + installLocation + "\"" );
+				seC.WaitForExit();
 				if ( seC.ExitCode != 0 )
 				{
 					failure = true;
 					return false;
 				}
 
-				Process installer = Process.Start( bachArg, installLocation );
-				// max timeout for move to complete.
+				Process installer = Process.Start( bachArg, "\"" + installLocation + "\"" );
+				// the batch file is deleted below, so the move must be complete first.
 				if ( installer != null && !installer.HasExited )
-					installer.WaitForExit( EISERVERINSTALLER_TIMEOUTMILLISECONDS );
-				if ( installer.ExitCode != 0 )
+					installer.WaitForExit();
+				if ( installer == null || installer.ExitCode != 0 )
 				{
 					failure = true;
 					return false;

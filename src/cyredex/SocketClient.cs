@@ -136,6 +136,10 @@ namespace cyredex
       {
         LastError = se.Message;
       }
+      catch (IOException ioe)
+      {
+        LastError = ioe.Message;
+      }
     } // SendMessage (string)
 
     /* Start waiting for data from the server */
@@ -162,11 +166,11 @@ namespace cyredex
       {
         SocketPacket theSockId = (SocketPacket)asyn.AsyncState;
         int iRx = theSockId.thisSocket.EndReceive(asyn);
-        // One extra slot, so the string always ends with a null character after the decoded text.
         char[] chars = new char[iRx + 1];
         System.Text.Decoder d = System.Text.Encoding.UTF8.GetDecoder();
         int charLen = d.GetChars(theSockId.dataBuffer, 0, iRx, chars, 0);
-        System.String szData = new System.String(chars);
+        // Only the decoded characters, so no null character from the unused slots is kept.
+        System.String szData = new System.String(chars, 0, charLen);
         // A reply with ETX is complete in one read and is appended whole; otherwise the rest is
         // read synchronously.
         if (szData.Contains(ETX.ToString()))
