@@ -126,6 +126,10 @@ namespace cipupdater
             // kill the ChargeItPro Proccess if this is running
             StopChargeItProServer();
 
+            // the installer runs only when signed, as the stop tool does
+            if (!CheckAuthentiCode.isExeSignedByZENDENIA(installerPath))
+                throw (new Exception($"{installerPath} is not signed."));
+
             Process.Start(installerPath, CIPUPDATER_EXE_ARGS); // silent mode
 
             var isCipServerUpada = false; // defines if the server has been updated

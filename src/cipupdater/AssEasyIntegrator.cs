@@ -107,6 +107,7 @@ namespace cipupdater
             // unrar new install to directory
             var moveDevicesToolPath = Location + "MoveDevices.bat";
             var errorOccured = false;
+            var backedUp = false;
             try
             {
                 if (!File.Exists(downloadPath + EISERVER_SELF_EXTRACTING_ZIP))
@@ -117,9 +118,10 @@ namespace cipupdater
 
                 // backup old directory
                 DirectoryCopy(Location, downloadPath + "Backup", true);
+                backedUp = true;
 
                 // unzip and install eiserver2
-                var unzipEi = Process.Start(downloadPath + EISERVER_SELF_EXTRACTING_ZIP, "/q:a /t:" + Location);
+                var unzipEi = Process.Start(downloadPath + EISERVER_SELF_EXTRACTING_ZIP, "/q:a /t:\"" + Location + "\"");
                 if (unzipEi != null && !unzipEi.HasExited)
                     unzipEi.WaitForExit(EISERVERINSTALLER_TIMEOUTMILLISECONDS);
 
@@ -130,7 +132,7 @@ namespace cipupdater
                 }
 
                 // run the MoveDevices tool
-                var proc = Process.Start(moveDevicesToolPath, Location);
+                var proc = Process.Start(moveDevicesToolPath, "\"" + Location + "\"");
                 if (proc != null && !proc.HasExited)
                     proc.WaitForExit(EISERVERINSTALLER_TIMEOUTMILLISECONDS);
 
@@ -149,7 +151,7 @@ namespace cipupdater
             }
             finally
             {
-                if (errorOccured)
+                if (errorOccured && backedUp)
                 {
                     // copy back the backup
                     Directory.Delete(Location, true);

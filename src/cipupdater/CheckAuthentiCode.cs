@@ -42,6 +42,10 @@ internal static class CheckAuthentiCode
 		var cms = new SignedCms();
 		cms.Decode(pszHash);
 
+		// The signature, its certificate chain and the file's hash against the signed digest.
+		if (!WinCrypt.isFileTrusted(filename))
+			return false;
+
 		foreach (var info in cms.SignerInfos)
 		{
 			foreach (var attrib in info.UnsignedAttributes)

@@ -144,7 +144,8 @@ namespace cipupdater
                 ca.Name = name;
                 ca.SetLocation(root);
 
-                if (string.IsNullOrEmpty(ca.Location))
+                // FixLocation adds a separator even to a blank location, so that one is taken off.
+                if (string.IsNullOrEmpty(ca.Location.Trim().TrimEnd(Path.DirectorySeparatorChar)))
                     throw new Exception("No path found for " + ca.Name);
 
                 try
