@@ -1277,8 +1277,8 @@ namespace cyredex {
                 this.isProcessing = true;
                 // This is the path for a debit with no pinpad data when PopupOnDebit is set. The
                 // charge runs on the background worker while the modal splash is shown, and
-                // RunWorkerCompleted closes the splash and this form. That is why this path
-                // returns without calling Close.
+                // RunWorkerCompleted closes the splash and, once the charge was submitted, this
+                // form. That is why this path returns without calling Close.
                 if(easyIntegrator.configFields.PopupOnDebit) {
                     if(isDebit && !hasPinpad) {
                         this.backgroundWorker1.RunWorkerAsync();
@@ -1297,7 +1297,13 @@ namespace cyredex {
                 edtAccount.Update();
                 edtExpDate.Update();
                 this.processIt(easyIntegrator.transFields.AmountTotal, easyIntegrator.transFields.AmountFee);
-                this.Close();
+                // A charge that a check stopped leaves the window open for the correction.
+                if(processed || this.DialogResult == System.Windows.Forms.DialogResult.Cancel) {
+                    this.Close();
+                } else {
+                    this.isProcessing = false;
+                    lblProgress.Visible = false;
+                }
             }
         }
 
@@ -1493,6 +1499,7 @@ namespace cyredex {
                     return;
                 }
                 Swipe.normalize(ref accountCopy); 
+                edtAccount.Text = accountCopy;
                 edtAccount_Leave(null, null);
                 // With ProcessAfterSwipe on, the charge is submitted only if Process holds focus
                 // at this point.
@@ -1685,14 +1692,22 @@ namespace cyredex {
         }
 
         private void backgroundWorker1_DoWork(object sender, DoWorkEventArgs e) {
-            processIt(easyIntegrator.transFields.AmountTotal, easyIntegrator.transFields.AmountFee);
+            // processIt reads and sets the window's controls, so it runs on the window's thread.
+            this.Invoke((MethodInvoker)delegate {
+                processIt(easyIntegrator.transFields.AmountTotal, easyIntegrator.transFields.AmountFee);
+            });
         }
 
         private void backgroundWorker1_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {
             // The splash must be disposed before the form closes, because this form owns it.
             dlgPinpadSplash.Dispose();
             dlgPinpadSplash = null;
-            this.Close();
+            if(processed || this.DialogResult == System.Windows.Forms.DialogResult.Cancel) {
+                this.Close();
+            } else {
+                this.isProcessing = false;
+                lblProgress.Visible = false;
+            }
         }
 
         private void limitInput(TextBox textbox, int n) {

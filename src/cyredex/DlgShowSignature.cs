@@ -143,14 +143,14 @@ namespace cyredex {
 
         /// <summary>
         /// Fills x and y with points, using -11/-11 as the pen-up marker. Stored coordinates are
-        /// never negative, so the marker cannot collide with a real point. The fixed arrays hold
-        /// 1000 entries.
+        /// never negative, so the marker cannot collide with a real point. The arrays are sized by
+        /// the signature, which is longer than its raw part, with room for the leading marker.
         /// </summary>
         private void getValuesFromSignature() {
 
-            int[] signatureByte = new int[1000];
-            x = new int[1000];
-            y = new int[1000];
+            int[] signatureByte = new int[this.signature.Length + 1];
+            x = new int[this.signature.Length + 1];
+            y = new int[this.signature.Length + 1];
 
             int r, t1, t2, t3;
 
@@ -344,7 +344,8 @@ namespace cyredex {
                 // upright.
                 y_1 = pictureBox1.Height - scaleY(y[1]);
 
-                for (int i = 2; i < numPoints; i++) {
+                // Starts at 1, so a marker stored first restarts the stroke as any later one does.
+                for (int i = 1; i < numPoints; i++) {
                     // At a marker the stroke restarts from the following point, with no line drawn
                     // across the gap.
                     if (x[i] == -11 && y[i] == -11) {

@@ -325,9 +325,8 @@ namespace cyredex
             this.sendPacket("Z40" + DeviceHelper.padZeros(this.debitPromptSeconds,3),false, true); //was asynch
 
             
-            // This wait is debitPromptSeconds*100 ms, a tenth of the prompt time (20 seconds gives
-            // 2000 ms, about 20 polls), unlike getKey, which waits 1.1 times the prompt time.
-            String s = this.getPacket(debitPromptSeconds*100);
+            // Like getKey, this waits 1.1 times the prompt time, so the customer's answer is not lost.
+            String s = this.getPacket(debitPromptSeconds*1100);
             // debug
             CIPUtils.debug(s);
             // end debug
