@@ -1,6 +1,10 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using System.Xml;
 using Xunit;
 
@@ -57,6 +61,9 @@ namespace cyredex.Tests
             string reply = ei.SetDevices("<Document><Devices /></Document>");
             Assert.Contains("Command=\"SetDevices\"", reply);
             Assert.Contains("ResultStatus=\"true\"", reply);
+
+            Assert.Contains("Command=\"Setup\"", ei.Setup("<?xml version=\"1.0\"?><Devices><Device Name=\"Pinpad1\" /></Devices>"));
+            Assert.NotNull(ei.proxy.docRequest.SelectSingleNode("/Document/Devices/Device[@Name='Pinpad1']"));
         }
 
         [Fact]
@@ -83,6 +90,21 @@ namespace cyredex.Tests
             ei.transFields.AccountData = Card;
             Assert.False(ei.CreditSale());
             Assert.Equal("Invalid Amount", ei.resultsFields.ResultMessage);
+
+            // A locale with a decimal comma still sends the amounts with a point.
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                ei.fsaTransFields.HealthCareAmount = 2.5;
+                Sale(ei, 12.5);
+                Assert.Equal(12.5, ei.resultsFields.AmountProcessed);
+                Assert.Equal("2.5", ((XmlElement)ei.proxy.docRequest.SelectSingleNode("/Document/FSATransFields")).GetAttribute("HealthCareAmount"));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]
@@ -193,6 +215,31 @@ namespace cyredex.Tests
             Assert.True(next.AccountActive());
             Assert.Null(next.proxy.serverProcess);
             Assert.Equal(started, ServerFixture.Servers().Single().Id);
+        }
+
+        [Fact]
+        public void ConnectAttemptsGiveUpWhenTheServerNeverListensOrAnswers()
+        {
+            var ei = server.NewEI();
+            Assert.True(ei.AccountActive());
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            int answersNot = ((IPEndPoint)silent.LocalEndpoint).Port;
+            var closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            int listensNot = ((IPEndPoint)closed.LocalEndpoint).Port;
+            closed.Stop();
+
+            foreach (int port in new[] { listensNot, answersNot })
+            {
+                ei.proxy.socketClient = new SocketClient(port);
+                bool connected = true;
+                var attempt = new Thread(() => connected = ei.proxy.tryToConnect()) { IsBackground = true };
+                attempt.Start();
+                Assert.True(attempt.Join(10000), "port " + port);
+                Assert.False(connected);
+            }
+            silent.Stop();
         }
 
         [Fact]
