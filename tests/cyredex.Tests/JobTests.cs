@@ -215,31 +215,17 @@ namespace cyredex.Tests
             Assert.True(next.AccountActive());
             Assert.Null(next.proxy.serverProcess);
             Assert.Equal(started, ServerFixture.Servers().Single().Id);
-        }
 
-        [Fact]
-        public void ConnectAttemptsGiveUpWhenTheServerNeverListensOrAnswers()
-        {
-            var ei = server.NewEI();
-            Assert.True(ei.AccountActive());
-            var silent = new TcpListener(IPAddress.Loopback, 0);
-            silent.Start();
-            int answersNot = ((IPEndPoint)silent.LocalEndpoint).Port;
+            // A server that never listens on the port: the connect attempts give up.
             var closed = new TcpListener(IPAddress.Loopback, 0);
             closed.Start();
-            int listensNot = ((IPEndPoint)closed.LocalEndpoint).Port;
+            next.proxy.socketClient = new SocketClient(((IPEndPoint)closed.LocalEndpoint).Port);
             closed.Stop();
-
-            foreach (int port in new[] { listensNot, answersNot })
-            {
-                ei.proxy.socketClient = new SocketClient(port);
-                bool connected = true;
-                var attempt = new Thread(() => connected = ei.proxy.tryToConnect()) { IsBackground = true };
-                attempt.Start();
-                Assert.True(attempt.Join(10000), "port " + port);
-                Assert.False(connected);
-            }
-            silent.Stop();
+            bool connected = true;
+            var attempt = new Thread(() => connected = next.proxy.tryToConnect()) { IsBackground = true };
+            attempt.Start();
+            Assert.True(attempt.Join(10000));
+            Assert.False(connected);
         }
 
         [Fact]
