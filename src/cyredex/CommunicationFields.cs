@@ -130,7 +130,7 @@ namespace cyredex
                 IntPtr str1 = BRITETECUtils.getSecureName(value);
                 m_UserPassword = Marshal.PtrToStringBSTR(str1);
                 // Sent under the key "Password", not the UserPassword key also declared below.
-                easyIntegrator.proxy.setField(SISMA, m_UserPassword);
+                easyIntegrator.proxy.setField(PASSWORD, m_UserPassword);
                 Marshal.FreeBSTR(str1);
             }
         }
@@ -171,7 +171,7 @@ namespace cyredex
             set
             {
                 m_MultiLocationPassword = value;
-                easyIntegrator.proxy.setField(MULTILOCSISMA, value);
+                easyIntegrator.proxy.setField(MULTILOCPASSWORD, value);
             }
         }
 
@@ -191,7 +191,7 @@ namespace cyredex
             set
             {
                 m_GiftServerPassword = value;
-                easyIntegrator.proxy.setField(MATANOTSISMA, value);
+                easyIntegrator.proxy.setField(GIFTSERVERPASSWORD, value);
             }
         }
 
@@ -274,18 +274,18 @@ namespace cyredex
         internal static string SERVERID = "ServerID";
         internal static string TIMETOWAIT = "TimeToWait";
         internal static string USERNAME = "UserName";
-        internal static string SISMATMISHTAMESH = "UserPassword";
+        internal static string USERPASSWORD = "UserPassword";
         internal static string EIPORT = "EiPort";
         internal static string EMVPORT = "EMVPort";
-        internal static string SISMA = "Password";
+        internal static string PASSWORD = "Password";
         internal static string GIFTSERVER = "GiftServer";
-        internal static string MATANOTSISMA = "GiftServerPassword";
+        internal static string GIFTSERVERPASSWORD = "GiftServerPassword";
         internal static string GIFTTESTPRIMARYURL = "GiftTestPrimaryURL";
         internal static string GIFTTESTSECONDARYURL = "GiftTestSecondaryURL";
         internal static string INTESTMODE = "InTestMode";
         internal static string ISMULTILOCATION = "IsMultiLocation";
         internal static string MULTILOCUSERNAME = "MultiLocUserName";
-        internal static string MULTILOCSISMA = "MultiLocPassword";
+        internal static string MULTILOCPASSWORD = "MultiLocPassword";
 
         private static string GIFT_TEST_PRIMARY_URL = "www.gifttest.example";
         internal static int TIME_TO_WAIT = 90000;
@@ -308,17 +308,17 @@ namespace cyredex
                 m_UserName = BRITETECUtils.getField(elemParams, USERNAME);
                 m_EiPort = BRITETECUtils.getIntField(elemParams, EIPORT);
                 m_EmvPort = BRITETECUtils.getIntField(elemParams, EMVPORT);
-                m_UserPassword = BRITETECUtils.getField(elemParams, SISMA);
+                m_UserPassword = BRITETECUtils.getField(elemParams, PASSWORD);
 
                 m_GiftServer = BRITETECUtils.getField(elemParams, GIFTSERVER);
-                m_GiftServerPassword = BRITETECUtils.getField(elemParams, MATANOTSISMA);
+                m_GiftServerPassword = BRITETECUtils.getField(elemParams, GIFTSERVERPASSWORD);
                 m_GiftTestPrimaryURL = BRITETECUtils.getField(elemParams, GIFTTESTPRIMARYURL);
                 m_GiftTestSecondaryURL = BRITETECUtils.getField(elemParams, GIFTTESTSECONDARYURL);
 
                 m_InTestMode = BRITETECUtils.getBoolField(elemParams, INTESTMODE);
                 m_IsMultiLocation = BRITETECUtils.getBoolField(elemParams, ISMULTILOCATION);
                 m_MultiLocationUserName = BRITETECUtils.getField(elemParams, MULTILOCUSERNAME);
-                m_MultiLocationPassword = BRITETECUtils.getField(elemParams, MULTILOCSISMA);
+                m_MultiLocationPassword = BRITETECUtils.getField(elemParams, MULTILOCPASSWORD);
             }
             catch (Exception) { }
         }
