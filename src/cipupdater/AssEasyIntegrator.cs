@@ -33,7 +33,7 @@ namespace cipupdater
 
         public static bool StopEi(int port)
         {
-            var reply = SynchronousSocketClient.sendRequest("<Document Command=\"Stop\" />" + (char) 3, port);
+            var reply = SynchronousSocketClient.sendRequest("<Document Command=\"Stop\" />" + SynchronousSocketClient.ETX, port);
 
             return (!string.IsNullOrEmpty(reply));
         }

@@ -7,7 +7,7 @@ namespace cipeWinServiceInstaller
 {
     internal static class SynchronousSocketClient
     {
-        private const char ETX = (char)3;
+        internal const char ETX = (char)3;
 
         /// <summary>
         /// Sends one message to 127.0.0.1:port and returns the reply up to its ETX; "" when

@@ -15,7 +15,6 @@ namespace cyredex
     /// </summary>
     internal class DlgProxy : Form
     {
-        private const char ETX = (char)3;
         private readonly Proxy proxy;
         private readonly EasyIntegrator ei;
         private readonly string command;
@@ -68,7 +67,7 @@ namespace cyredex
             // A setup without TimeToWait reads 0: the default wait applies then.
             int timeToWait = ei.communicationFields.TimeToWait > 0 ? ei.communicationFields.TimeToWait : CommunicationFields.TIME_TO_WAIT;
             Stopwatch sw = Stopwatch.StartNew();
-            while (socketClient.RxMessage.IndexOf(ETX) < 0)
+            while (socketClient.RxMessage.IndexOf(SocketClient.ETX) < 0)
             {
                 if (!Trans.noTimeout(command) && sw.ElapsedMilliseconds > timeToWait)
                     throw new Exception("Timeout waiting for " + Proxy.EISERVER);

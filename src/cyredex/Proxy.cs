@@ -389,7 +389,7 @@ namespace cyredex
 				// since we have a primitive RPC, we need to wait for a whole reply, ended by ETX, from the server
 				//
 				wait.Restart();
-				while ( !socketClient.RxMessage.Contains( "\u0003" ) )
+				while ( !socketClient.RxMessage.Contains( SocketClient.ETX.ToString() ) )
 				{
 					if ( wait.ElapsedMilliseconds > CONNECTION_TIMEOUT )
 						return false;

@@ -15,7 +15,7 @@ namespace cyredex
     /// <summary>
     /// End-of-text marker added after every outgoing message and searched for in replies.
     /// </summary>
-    static char ETX = (char)3;
+    internal const char ETX = (char)3;
     internal string RxMessage = "";
     internal string LastError = "";
     internal int _timeout = 500;
