@@ -24,8 +24,8 @@ internal static class CheckAuthentiCode
 		var pvContext = IntPtr.Zero;
 
 		// Get message handle and store handle from the signed file.
-		var retval = WinCrypt.CryptQueryObject(1, Marshal.StringToHGlobalUni(filename),
-			0x3FFE, 14, 0, out _, out _, out _, ref hStore, ref hMsg, ref pvContext);
+		var retval = WinCrypt.CryptQueryObject(WinCrypt.CERT_QUERY_OBJECT_FILE, Marshal.StringToHGlobalUni(filename),
+			WinCrypt.CERT_QUERY_CONTENT_FLAG_ALL, WinCrypt.CERT_QUERY_FORMAT_FLAG_ALL, 0, out _, out _, out _, ref hStore, ref hMsg, ref pvContext);
 
 		if (!retval)
 			throw new Win32Exception(Marshal.GetLastWin32Error());
