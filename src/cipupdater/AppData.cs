@@ -66,7 +66,7 @@ namespace cipupdater
                 {
                     var fileInfo = _fileSystem.FileInfo.FromFileName(newFilename);
 
-                    if (!fileInfo.IsReadOnly && !FileLockUtil.IsLocked(newFilename))
+                    if (!fileInfo.IsReadOnly && !Utilities.isFileLocked(newFilename))
                         _fileSystem.File.Delete(newFilename);
                     else
                         return false;

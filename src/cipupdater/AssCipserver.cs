@@ -75,7 +75,7 @@ namespace cipupdater
         // The parameter path is assumed to be file locked.
         private static void ExecuteProcess(string path, string filename)
         {
-            path = Utilities.FileUtilities.AddDirectorySeparator(path);
+            path = Utilities.addSeparator(path);
 
             if (CheckAuthentiCode.isExeSignedByZENDENIA(path + filename))
                 Process.Start(path + filename);

@@ -81,21 +81,5 @@ namespace cipupdater
                 return null;
             }
         }
-
-        internal static class FileUtilities
-        {
-            public static string AddDirectorySeparator(string path)
-            {
-                return addSeparator(path);
-            }
-        }
-    }
-
-    internal static class FileLockUtil
-    {
-        public static bool IsLocked(string fileName)
-        {
-            return Utilities.isFileLocked(fileName);
-        }
     }
 }
