@@ -216,13 +216,13 @@ namespace cipupdater
             {
                 Process.Start(Location + EISERVERUPDATER_EXE, EISERVERUPDATER_ARGS);
 
-                var islicesrunning = false; // defines if the server has been updated
+                var isEiserverUpdated = false; // defines if the server has been updated
                 var isEiserverTimeOut = false; // check if the time out process has been reached
 
                 var sw = new Stopwatch();
                 sw.Start();
 
-                while (!islicesrunning && !isEiserverTimeOut)
+                while (!isEiserverUpdated && !isEiserverTimeOut)
                 {
                     // checks if the installer is still running
                     Process[] p = Process.GetProcessesByName(EISERVERUPDATER_EXE);
@@ -237,12 +237,12 @@ namespace cipupdater
                     Thread.Sleep(3 * 1000);
 
                     // checks if the cipserver2 has been updated
-                    islicesrunning = IsEiServerUpdated(isTimeToCheckForNewVersion);
+                    isEiserverUpdated = IsEiServerUpdated(isTimeToCheckForNewVersion);
                 }
 
                 sw.Stop();
 
-                if (islicesrunning)
+                if (isEiserverUpdated)
                     return;
 
                 if (isEiserverTimeOut)

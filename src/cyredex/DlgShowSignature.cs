@@ -81,8 +81,8 @@ namespace cyredex {
             // The multiply and divide are integer operations, so the result is already truncated
             // before Math.Round. The 30-unit margin keeps xMax - xMin at 60 or more once any point
             // exists.
-            double sonuc = pictureBox1.Width * (x - xMin) / (xMax - xMin);
-            return Decimal.ToInt16(new Decimal(Math.Round(sonuc)));
+            double scaled = pictureBox1.Width * (x - xMin) / (xMax - xMin);
+            return Decimal.ToInt16(new Decimal(Math.Round(scaled)));
         }
         //picturebox'a göre y ekseninin scale'ını belirliyor
         private int scaleY(int y) {
@@ -165,7 +165,7 @@ namespace cyredex {
             xMin = 1000000;
             yMin = xMin;
 
-            int a_x_y = 0, a_x_y_temp = 0, rawSignatureLength;
+            int pointX = 0, pointY = 0, rawSignatureLength;
 
             rawSignatureLength = rawSignature.Length;
 
@@ -192,8 +192,8 @@ namespace cyredex {
                     y[numPoints] = -11;
 
                     numPoints++;
-                    a_x_y = 0;
-                    a_x_y_temp = 0;
+                    pointX = 0;
+                    pointY = 0;
 
                 }
                 else if ((signatureByte[r] >= hexToDecimal("60")) && (signatureByte[r] < hexToDecimal("70"))) {
@@ -212,7 +212,7 @@ namespace cyredex {
                     t3 = t3 & hexToDecimal("38");
                     t3 = t3 >> 3;
 
-                    a_x_y = (t1 | t2 | t3);
+                    pointX = (t1 | t2 | t3);
 
                     t1 = (signatureByte[r] - hexToDecimal("60"));
                     t1 = t1 & hexToDecimal("03");
@@ -224,26 +224,26 @@ namespace cyredex {
                     t3 = (signatureByte[r + 3] - hexToDecimal("20"));
                     t3 = t3 & hexToDecimal("07");
 
-                    a_x_y_temp = (int)(t1 | t2 | t3);
+                    pointY = (t1 | t2 | t3);
 
                     r += 3;
 
-                    x[numPoints] = a_x_y;
-                    y[numPoints] = a_x_y_temp;
+                    x[numPoints] = pointX;
+                    y[numPoints] = pointY;
 
                     numPoints++;
 
-                    if (a_x_y > xMax) {
-                        xMax = a_x_y;
+                    if (pointX > xMax) {
+                        xMax = pointX;
                     }
-                    if (a_x_y < xMin) {
-                        xMin = a_x_y;
+                    if (pointX < xMin) {
+                        xMin = pointX;
                     }
-                    if (a_x_y_temp > yMax) {
-                        yMax = a_x_y_temp;
+                    if (pointY > yMax) {
+                        yMax = pointY;
                     }
-                    if (a_x_y_temp < yMin) {
-                        yMin = a_x_y_temp;
+                    if (pointY < yMin) {
+                        yMin = pointY;
                     }
 
                 } else {
@@ -279,28 +279,28 @@ namespace cyredex {
 
                     r++;
 
-                    a_x_y += s;
-                    a_x_y_temp += a;
+                    pointX += s;
+                    pointY += a;
 
                     // Deltas keep accumulating, but a point is stored only while both coordinates
                     // are non-negative.
-                    if ((a_x_y >= 0) && (a_x_y_temp >= 0)) {
+                    if ((pointX >= 0) && (pointY >= 0)) {
 
-                        x[numPoints] = a_x_y;
-                        y[numPoints] = a_x_y_temp;
+                        x[numPoints] = pointX;
+                        y[numPoints] = pointY;
                         numPoints++;
 
-                        if (a_x_y > xMax) {
-                            xMax = a_x_y;
+                        if (pointX > xMax) {
+                            xMax = pointX;
                         }
-                        if (a_x_y < xMin) {
-                            xMin = a_x_y;
+                        if (pointX < xMin) {
+                            xMin = pointX;
                         }
-                        if (a_x_y_temp > yMax) {
-                            yMax = a_x_y_temp;
+                        if (pointY > yMax) {
+                            yMax = pointY;
                         }
-                        if (a_x_y_temp < yMin) {
-                            yMin = a_x_y_temp;
+                        if (pointY < yMin) {
+                            yMin = pointY;
                         }
                     }
 

@@ -93,14 +93,13 @@ namespace cyredex
         }
 
         /// <summary>
-        /// Returns true when lhs is less than or equal to rhs; the local names are swapped relative
-        /// to the arguments.
+        /// Returns true when lhs is less than or equal to rhs.
         /// </summary>
         private bool CompareVersions(string lhs, string rhs)
         {
-            Version dLhs = new Version(rhs);
-            Version dRhs = new Version(lhs);
-            return (!(dRhs > dLhs));
+            Version dLhs = new Version(lhs);
+            Version dRhs = new Version(rhs);
+            return (!(dLhs > dRhs));
         }
     }
 }
