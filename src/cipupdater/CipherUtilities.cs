@@ -20,7 +20,6 @@ internal static class CipherUtilities
 	{
 		try
 		{
-			var cryptoProvider = new SHA1Managed();
 			var data = File.ReadAllBytes(fileName);
 			return GenerateSHA1(data);
 		}
@@ -37,7 +36,6 @@ internal static class CipherUtilities
 
 	public static string GenerateSHA1(string text)
 	{
-		var cryptoProvider = new SHA1Managed();
 		var data = Encoding.UTF8.GetBytes(text);
 		return (GenerateSHA1(data));
 	}
@@ -47,7 +45,6 @@ internal static class CipherUtilities
 		var cryptoProvider = new SHA1Managed();
 		b = cryptoProvider.ComputeHash(b);
 
-		var s = toHex(b);
 		return (toHex(b));
 	}
 

@@ -15,7 +15,6 @@ namespace cyredex
             Assembly assemblyInfo = Assembly.GetExecutingAssembly();
             System.Reflection.AssemblyName AssN = assemblyInfo.GetName();
             Version Vers = AssN.Version;
-            System.Reflection.AssemblyName[] assemblyNameArray = assemblyInfo.GetReferencedAssemblies();
             object[] attributes = assemblyInfo.GetCustomAttributes(false);
 
             //Get the File Version from the assembly

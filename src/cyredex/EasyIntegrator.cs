@@ -191,7 +191,6 @@ namespace cyredex
                 {
                     XmlDocument xDoc = new XmlDocument();
                     xDoc.LoadXml("<Document/>");
-                    XmlNode xNode = doc.DocumentElement;
                     XmlNode xmlNode = xDoc.ImportNode(doc.DocumentElement, true);
                     xDoc.DocumentElement.AppendChild(xmlNode);
                     s = xDoc.InnerXml;
@@ -311,7 +310,6 @@ namespace cyredex
                 }
                 closeBatchFields.setResults(proxy.docResults);
                 resultsFields.setResults(proxy.docResults);
-                XmlElement el = proxy.docResults.DocumentElement;
             }
             catch (Exception)
             {

@@ -414,11 +414,6 @@ namespace cyredex
 			// Just in case.
 			if ( isBusy )
 				return "";
-			// When dealing with multiple locations it would be possible to discard the first attempt at connecting if
-			// the response time is too quick. This shouldn't affect single location requests
-
-			int Seconds = CONNECTION_TIMEOUT;  // CONNECTION_TIMEOUT = 3000 ms
-
 			try
 			{
 				isBusy = true;
