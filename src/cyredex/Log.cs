@@ -538,10 +538,7 @@ namespace cyredex
 		}
 		#endregion
 	}
-}
 
-namespace cyredex
-{
 	/// <summary>
 	/// States of Log.maskTransmission while it walks an attribute: its name, its opening quote,
 	/// its value.
